@@ -200,9 +200,16 @@ namespace VelteVia
             w.Write(UserData.CardID);
             w.Write(UserData.Name);
         }
-        private static byte[] ReadBytes(BinaryReader r)
+        /// <summary>
+        /// A command whose answer is one byte array; Data stays null unless it succeeds.
+        /// </summary>
+        private ResultCode GetBytes(Command command, byte[] payload, out byte[] Data)
         {
-            return r.ReadBytes(r.ReadInt32());
+            Data = null;
+            ResultCode res = Transact(command, payload, out BinaryReader r);
+            if (res == ResultCode.Success)
+                Data = r.ReadBytes(r.ReadInt32());
+            return res;
         }
 
         public ResultCode GetTime(ref int Hour, ref int Min, ref int Sec)
@@ -258,26 +265,24 @@ namespace VelteVia
             return SetSetting(SystemVariable.Culture, Pack(w => w.Write(Culture)));
         }
 
+        private ResultCode GetText(Command command, ref String Text)
+        {
+            ResultCode res = Transact(command, NoData, out BinaryReader r);
+            if (res == ResultCode.Success)
+                Text = r.ReadString();
+            return res;
+        }
         public ResultCode GetSoftwareVersion(ref String Version)
         {
-            ResultCode res = Transact(Command.GetSoftwareVersion, NoData, out BinaryReader r);
-            if (res == ResultCode.Success)
-                Version = r.ReadString();
-            return res;
+            return GetText(Command.GetSoftwareVersion, ref Version);
         }
         public ResultCode GetFingerprintSensorVersion(ref String Version)
         {
-            ResultCode res = Transact(Command.GetSensorVersion, NoData, out BinaryReader r);
-            if (res == ResultCode.Success)
-                Version = r.ReadString();
-            return res;
+            return GetText(Command.GetSensorVersion, ref Version);
         }
         public ResultCode GetSerialNumber(ref String Serial)
         {
-            ResultCode res = Transact(Command.GetSerialNumber, NoData, out BinaryReader r);
-            if (res == ResultCode.Success)
-                Serial = r.ReadString();
-            return res;
+            return GetText(Command.GetSerialNumber, ref Serial);
         }
         /// <summary>
         /// data is the serial number's text in UTF-8, all of it, with no length or terminator.
@@ -331,11 +336,7 @@ namespace VelteVia
         }
         public ResultCode GetSetting(SystemVariable SystemVariable, out byte[] data)
         {
-            data = null;
-            ResultCode res = Transact(Command.GetSetting, new byte[] { (byte)SystemVariable }, out BinaryReader r);
-            if (res == ResultCode.Success)
-                data = ReadBytes(r);
-            return res;
+            return GetBytes(Command.GetSetting, new byte[] { (byte)SystemVariable }, out data);
         }
         /// <summary>
         /// data holds several variables one after another, each as [SystemVariable byte]
@@ -448,9 +449,9 @@ namespace VelteVia
         }
         public ResultCode GetOneFingerPrint(long CardID, ref byte[] FP_Data)
         {
-            ResultCode res = Transact(Command.GetFingerprint, Pack(w => w.Write(CardID)), out BinaryReader r);
+            ResultCode res = GetBytes(Command.GetFingerprint, Pack(w => w.Write(CardID)), out byte[] data);
             if (res == ResultCode.Success)
-                FP_Data = ReadBytes(r);
+                FP_Data = data;
             return res;
         }
         /// <summary>
@@ -471,19 +472,11 @@ namespace VelteVia
         }
         public ResultCode GetMinutiae(out byte[] Data)
         {
-            Data = null;
-            ResultCode res = Transact(Command.GetMinutiae, NoData, out BinaryReader r);
-            if (res == ResultCode.Success)
-                Data = ReadBytes(r);
-            return res;
+            return GetBytes(Command.GetMinutiae, NoData, out Data);
         }
         public ResultCode GetImage(out byte[] Data)
         {
-            Data = null;
-            ResultCode res = Transact(Command.GetImage, NoData, out BinaryReader r);
-            if (res == ResultCode.Success)
-                Data = ReadBytes(r);
-            return res;
+            return GetBytes(Command.GetImage, NoData, out Data);
         }
         public ResultCode GetCardID(out String CardID)
         {
