@@ -43,7 +43,6 @@ namespace VelteVia.Stubs
         public readonly Dictionary<byte, byte> Relays = new Dictionary<byte, byte>();
         public readonly List<Record> Log = new List<Record>();
         public String RegisteredTo;
-        public bool FirmwareValid = true;
         public byte[] FingerImage, FingerMinutiae;
         public long? CardOnReader;
 
@@ -252,7 +251,6 @@ namespace VelteVia.Stubs
                     return Result.Success;
 
                 case Cmd.InvalidateFirmware:
-                    FirmwareValid = false;
                     Firmware = new MemoryStream();
                     return Result.Success;
                 case Cmd.FirmwareUpdate:
@@ -262,8 +260,7 @@ namespace VelteVia.Stubs
                 case Cmd.FirmwareValidation:
                     byte crc = r.ReadByte();
                     byte[] image = FirmwareImage[..(int)(r.ReadInt64() + 1)];
-                    FirmwareValid = Crc8(image) == crc;
-                    return Found(FirmwareValid);
+                    return Found(Crc8(image) == crc);
                 case Cmd.ResetHardware:
                     return Result.Success;
                 case Cmd.FactoryDefault:
