@@ -20,11 +20,10 @@ namespace VelteVia
         /// </summary>
         private const int MaxConcurentTasks = 10000;
         /// <summary>
-        /// This is an instance field, but it is guarded by the static CCLock. Two CCommands objects
-        /// therefore keep separate counters while writing into the same static array, and they can
-        /// hand out the same slot index.
+        /// This is static, like the array it indexes and the CCLock that guards it, so two
+        /// CCommands objects never hand out the same slot index.
         /// </summary>
-        public int CC = 0;
+        public static int CC = 0;
         /// <summary>
         /// This value is copied into every command's CUDP when the command is built. Changing it
         /// affects only commands started afterwards, and it applies across all instances.
@@ -37,8 +36,7 @@ namespace VelteVia
         /// </summary>
         public static CUDP.ProtocolType Protocol = CUDP.ProtocolType.TCP;
         /// <summary>
-        /// This is static, so one lock serialises counter updates across all instances, even though
-        /// each instance has its own CC field.
+        /// This is static, so one lock serialises counter updates across all instances.
         /// </summary>
         private static Object CCLock = new Object();
 
@@ -61,9 +59,8 @@ namespace VelteVia
         /// </summary>
         public CCommands(int Port, UDPReceiver.OnlineEventHandler OEH, UDPReceiver.ServerModeEventHandler SMEH, VelteVia.CTCP.TcpEventHandler TCPH)
         {
-            // This runs on every construction. Because the array is static, creating a second
-            // CCommands replaces every slot, including slots still in use by commands from an
-            // earlier instance.
+            // This runs on every construction. Because the array is static, it fills only empty
+            // slots, so a second CCommands leaves the commands of an earlier instance their slots.
             InitializeUDPCommandArray();
             // The boolean result of UDPListen is the only failure signal kept for the UDP side.
             udp_is_initialized = UDPReceiver1.UDPListen(Port, OEH, SMEH);
@@ -81,14 +78,14 @@ namespace VelteVia
             tcp_is_initialized = tcp.tcp_is_initialized;
         }
         /// <summary>
-        /// This fills every slot, 0 through MaxConcurentTasks inclusive, so no slot is ever null.
-        /// The command methods still replace their slot with a new CUDP before use.
+        /// This fills every empty slot, 0 through MaxConcurentTasks inclusive, so no slot is ever
+        /// null. The command methods still replace their slot with a new CUDP before use.
         /// </summary>
         private void InitializeUDPCommandArray()
         {
             for (int i = 0; i < MaxConcurentTasks + 1; i++)
             {
-                UDPCommandArray[i] = new CUDP();
+                UDPCommandArray[i] ??= new CUDP();
             }
         }
         /// <summary>
@@ -114,8 +111,9 @@ namespace VelteVia
             }
         }
         /// <summary>
-        /// This waits until the device's entry in CTCP.locks_dic is false and then marks it true,
-        /// so that only one command at a time runs against that IP. The entry must already exist.
+        /// This waits until the device's entry in CTCP.locks_dic is false and marks it true in the
+        /// same step, so that only one command at a time runs against that IP. The entry must
+        /// already exist.
         /// If DeviceIP has no key, the dictionary lookup throws, the empty catch swallows it, and
         /// the command goes ahead without waiting or marking anything.
         /// </summary>
@@ -123,12 +121,11 @@ namespace VelteVia
         {
             try
             {
-                // The loop re-reads the flag continuously until it becomes false. It does not
-                // sleep or yield between reads.
-                while (CTCP.locks_dic[DeviceIP])
+                // The loop re-reads the flag continuously until it can turn it from false to true
+                // in one step, so two callers cannot both take it. It does not sleep or yield
+                // between reads.
+                while (CTCP.locks_dic[DeviceIP] || !CTCP.locks_dic.TryUpdate(DeviceIP, true, false))
                     ;
-
-                CTCP.locks_dic[DeviceIP] = true;
             }
             catch { }
         }

@@ -1,7 +1,9 @@
 using System;
 using System.Diagnostics;
+using System.Linq;
 using System.Net;
 using System.Net.Sockets;
+using System.Threading;
 using System.Threading.Tasks;
 using VelteVia;
 using Xunit;
@@ -105,6 +107,31 @@ namespace VelteVia.Tests
             });
             Assert.True(await dates);
             Assert.True(await cultures);
+        }
+
+        [Fact]
+        public async Task TwoInstancesEachGetTheirOwnTerminalsAnswerAndANewOneLeavesAWaitingCommandItsSlot()
+        {
+            Rig one = new Rig(), two = new Rig();
+            one.T.Settings[SystemVariable.DateType] = new byte[] { 7 };
+            two.T.Settings[SystemVariable.DateType] = new byte[] { 9 };
+            Func<Rig, byte, bool> dateTypes = (rig, expected) => Enumerable.Range(0, 30).All(_ =>
+            {
+                byte type = 0;
+                return rig.CC.GetDateType(rig.Ip, rig.Port + 2, true, Rig.Wait, 0, ref type) == ResultCode.Success && type == expected;
+            });
+            Task<bool> first = Task.Factory.StartNew(() => dateTypes(one, 7), TaskCreationOptions.LongRunning);
+            Task<bool> second = Task.Factory.StartNew(() => dateTypes(two, 9), TaskCreationOptions.LongRunning);
+            Assert.True(await first);
+            Assert.True(await second);
+
+            one.T.RepliesLeft = 0;
+            String version = null;
+            Task<ResultCode> waiting = Task.Run(() => one.CC.GetSoftwareVersion(one.Ip, one.Port + 2, true, 500, 3, ref version));
+            Rig.Until(() => one.T.RepliesLeft == -1);
+            new Rig();
+            one.T.RepliesLeft = 10;
+            Assert.Equal(ResultCode.Success, await waiting);
         }
     }
 }
